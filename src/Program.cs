@@ -18,7 +18,7 @@ namespace AzureSpeedTest
             string dlFile = null;
             // Read once, so the log file name and the per-run download folder share the same
             // stamp.
-            string staticDateTime = DateTime.Now.ToString("yyyymmdd_hhmmss");
+            string staticDateTime = DateTime.Now.ToString("yyyyMMdd_HHmmss");
             string currentFolder = AppDomain.CurrentDomain.BaseDirectory.ToString();
             string outputFileName = "_" + staticDateTime + ".txt";
 
@@ -36,15 +36,15 @@ namespace AzureSpeedTest
                     try
                     {
                         Directory.CreateDirectory(currentFolder + "\\Azure Speed Test Logs");
-                        Console.WriteLine("\r\n" + DateTime.Now.ToString("yyyy-mm-dd HH:mm:ss zzz") + ": Created log folder");
+                        Console.WriteLine("\r\n" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss zzz") + ": Created log folder");
                     }
                     catch
                     {
-                        Console.WriteLine("\r\n" + DateTime.Now.ToString("yyyy-mm-dd HH:mm:ss zzz") + ": Unable to create log folder");
+                        Console.WriteLine("\r\n" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss zzz") + ": Unable to create log folder");
                     }
                 }
 
-                if (Directory.Exists(currentFolder + "\\Azure Speed Test Logs") && !File.Exists(currentFolder + "\\Azure Speed Test Logs\\" + outputFileName))
+                if (Directory.Exists(currentFolder + "\\Azure Speed Test Logs") && !File.Exists(currentFolder + "\\Azure Speed Test Logs\\AzureSpeedTest" + outputFileName))
                 {
                     // The using block closes the log even when a step inside throws. Every inner
                     // failure is caught and written to this stream.
@@ -61,8 +61,8 @@ namespace AzureSpeedTest
                                 // start is set here, after the run folder is created, so only the
                                 // download itself is timed.
                                 start = DateTime.Now;
-                                AddText(fsOuter, DateTime.Now.ToString("yyyy-mm-dd HH:mm:ss zzz") + ": Download Started");
-                                Console.WriteLine(DateTime.Now.ToString("yyyy-mm-dd HH:mm:ss zzz") + ": Download Started");
+                                AddText(fsOuter, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss zzz") + ": Download Started");
+                                Console.WriteLine(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss zzz") + ": Download Started");
                                 Console.WriteLine("\nPlease wait while the download completes...");
 
                                 WebClient downloader = new WebClient();
@@ -73,8 +73,8 @@ namespace AzureSpeedTest
                                 // size calculation below are not counted in the timing.
                                 end = DateTime.Now;
 
-                                AddText(fsOuter, "\r\n" + DateTime.Now.ToString("yyyy-mm-dd HH:mm:ss zzz") + ": Download Completed");
-                                Console.WriteLine("\n\n" + DateTime.Now.ToString("yyyy-mm-dd HH:mm:ss zzz") + ": Download Completed");
+                                AddText(fsOuter, "\r\n" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss zzz") + ": Download Completed");
+                                Console.WriteLine("\n\n" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss zzz") + ": Download Completed");
 
 
                                 // Convert download size to display value
@@ -126,14 +126,14 @@ namespace AzureSpeedTest
 
                             catch (Exception exp)
                             {
-                                AddText(fsOuter, "\r\n\r\n" + DateTime.Now.ToString("yyyy-mm-dd HH:mm:ss zzz") + ": Unable to create test file");
-                                Console.WriteLine("\n" + DateTime.Now.ToString("yyyy-mm-dd HH:mm:ss zzz") + ": Unable to create test file");
+                                AddText(fsOuter, "\r\n\r\n" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss zzz") + ": Unable to create test file");
+                                Console.WriteLine("\n" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss zzz") + ": Unable to create test file");
                             }
                         }
                         catch (Exception exp)
                         {
-                            AddText(fsOuter, "\r\n\r\n" + DateTime.Now.ToString("yyyy-mm-dd HH:mm:ss zzz") + ": Unable to create test folder");
-                            Console.WriteLine("\n" + DateTime.Now.ToString("yyyy-mm-dd HH:mm:ss zzz") + ": Unable to create test folder");
+                            AddText(fsOuter, "\r\n\r\n" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss zzz") + ": Unable to create test folder");
+                            Console.WriteLine("\n" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss zzz") + ": Unable to create test folder");
                         }
                     }
                 }
@@ -158,14 +158,14 @@ namespace AzureSpeedTest
                 if (Directory.Exists(currentFolder + "\\Azure Speed Test Logs\\" + staticDateTime))
                 {
                     Directory.Delete(currentFolder + "\\Azure Speed Test Logs\\" + staticDateTime, true);
-					AddText(fsOuter, "\r\n" + DateTime.Now.ToString("yyyy-mm-dd HH:mm:ss zzz") + ": Test folder and file Deleted");
-                    Console.WriteLine(DateTime.Now.ToString("yyyy-mm-dd HH:mm:ss zzz") + ": Test folder and file Deleted");
+					AddText(fsOuter, "\r\n" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss zzz") + ": Test folder and file Deleted");
+                    Console.WriteLine(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss zzz") + ": Test folder and file Deleted");
                 }
             }
             catch
             {
-                AddText(fsOuter, "\r\n" + DateTime.Now.ToString("yyyy-mm-dd HH:mm:ss zzz") + ": Test folder and file Persists");
-                Console.WriteLine(DateTime.Now.ToString("yyyy-mm-dd HH:mm:ss zzz") + ": Test folder and file Persists");
+                AddText(fsOuter, "\r\n" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss zzz") + ": Test folder and file Persists");
+                Console.WriteLine(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss zzz") + ": Test folder and file Persists");
             }
         }
 

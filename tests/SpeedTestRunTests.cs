@@ -60,6 +60,7 @@ namespace AzureSpeedTest.Tests
         [Fact]
         public void DownloadsTimesReportsAndDeletesTheTestFile()
         {
+            DateTime today = DateTime.Now;
             var (output, logFolderNames, log) = Run(new byte[1572864]);
 
             foreach (string text in new[] { output, log })
@@ -68,8 +69,9 @@ namespace AzureSpeedTest.Tests
                 Assert.Contains("Download Size: 1.5MB", text);
                 Assert.Matches(@"Average Speed: \S+ Mbps", text);
             }
+            Assert.Matches("(?m)^" + today.ToString("yyyy-MM-dd") + " .*: Download Started", output);
             // The log is all that is left: the per-run folder and the downloaded file are gone.
-            Assert.EndsWith(".txt", Assert.Single(logFolderNames));
+            Assert.StartsWith("AzureSpeedTest_" + today.ToString("yyyyMMdd"), Assert.Single(logFolderNames));
         }
 
         [Fact]
