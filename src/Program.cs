@@ -128,6 +128,7 @@ namespace AzureSpeedTest
                             {
                                 AddText(fsOuter, "\r\n\r\n" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss zzz") + ": Unable to create test file");
                                 Console.WriteLine("\n" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss zzz") + ": Unable to create test file");
+                                DeleteTestFolder(staticDateTime, currentFolder, fsOuter);
                             }
                         }
                         catch (Exception exp)
