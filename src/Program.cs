@@ -19,7 +19,7 @@ namespace AzureSpeedTest
             // Read once, so the log file name and the per-run download folder share the same
             // stamp.
             string staticDateTime = DateTime.Now.ToString("yyyyMMdd_HHmmss");
-            string currentFolder = AppDomain.CurrentDomain.BaseDirectory.ToString();
+            string currentFolder = AppDomain.CurrentDomain.BaseDirectory;
             string outputFileName = "_" + staticDateTime + ".txt";
 
             DateTime start = DateTime.Now;
